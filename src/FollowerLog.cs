@@ -14,7 +14,6 @@ using System.Xml.XPath;
 using Microsoft.Win32;
 
 using FollowerCore;
-using FollowerClient;
 using System.Diagnostics;
 using System.Timers;
 
@@ -23,7 +22,6 @@ using System.Security.Principal;
 
 using System.ServiceProcess;
 
-using SmartAudio.BL.Localization;
 
 namespace FollowerCore.Utilities
 {

@@ -1,0 +1,11 @@
+namespace FollowerCore
+{
+    /// <summary>
+    /// Log level of FollowerLog: DETAILED also keeps the entries of Severity.DETAILED
+    /// </summary>
+    public enum Level
+    {
+        NORMAL,
+        DETAILED
+    }
+}
