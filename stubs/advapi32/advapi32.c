@@ -118,7 +118,7 @@ static void end_notification(Key *key)
     pthread_mutex_unlock(&key->lock);
     if (write(key->cancel[1], "", 1) < 0)
     {
-        perror("advapi32 stand-in: RegCloseKey");
+        perror("advapi32 stand-in: ending a notification");
     }
     pthread_join(key->thread, NULL);
     close(key->inotify);
