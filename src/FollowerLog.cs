@@ -105,7 +105,7 @@ namespace FollowerCore.Utilities
         /// </summary>
         /// <param name="location"></param>
         /// <param name="severity"></param>
-        /// <param name="message"></param>
+        /// <param name="e"></param>
         public static void Log(String location, Severity severity, Exception e)
         {
             _FollowerLog._Log(location, severity, e);
@@ -117,7 +117,7 @@ namespace FollowerCore.Utilities
         /// <param name="location"></param>
         /// <param name="severity"></param>
         /// <param name="message"></param>
-        /// <param name="Exception"></param>
+        /// <param name="e"></param>
         public static void Log(String location, Severity severity, String message, Exception e)
         {
             _FollowerLog._Log(location, severity, message, e);
@@ -348,8 +348,7 @@ namespace FollowerCore.Utilities
                 // Add attributes to the node
 
                 
-                String value = "";	// No source
-                AddElementNodes(ref childElement, location, severity, message, value);
+                AddElementNodes(ref childElement, location, severity, message, "");	// No source
 
                 //Done with the Element create attributes for the node						
                 _rootNode.AppendChild(childElement);
@@ -466,8 +465,8 @@ namespace FollowerCore.Utilities
         /// <param name="location"></param>
         /// <param name="severity"></param>
         /// <param name="message"></param>
-        /// <param name="value"></param>
-        private void AddElementNodes(ref XmlElement element, String location, Severity severity, String message, String value)
+        /// <param name="source"></param>
+        private void AddElementNodes(ref XmlElement element, String location, Severity severity, String message, String source)
         {
             try
             {
@@ -489,7 +488,7 @@ namespace FollowerCore.Utilities
                 element.Attributes.Append(attribute);
 
                 attribute = _logFile.CreateAttribute("Source");
-                attribute.Value = value;
+                attribute.Value = source;
                 element.Attributes.Append(attribute);
             }
             catch (Exception E)
