@@ -11,10 +11,10 @@ using Xunit;
 namespace FollowerCore.Tests
 {
     /// <summary>
-    /// FollowerLog's jobs, through its static calls. Job4's Exit stops the save timer, so Job1 runs before it
+    /// FollowerLog through its static calls. The application's Exit stops the save timer, so its test runs last
     /// </summary>
     [Collection("Host")]
-    [TestCaseOrderer("FollowerCore.Tests.ByName", "FollowerCore.Tests")]
+    [TestCaseOrderer("FollowerCore.Tests.ExitLast", "FollowerCore.Tests")]
     public class FollowerLogTests
     {
         readonly HostFixture _host;
@@ -48,36 +48,36 @@ namespace FollowerCore.Tests
         }
 
         [Fact]
-        public void Job1_EntryReachesTheFileOnSaveAndOnTheTimer()
+        public void EntryReachesTheFileOnSaveAndOnTheTimer()
         {
             String saved = Unique();
-            FollowerLog.Log("FollowerLogTests::Job1()", Severity.INFORMATION, saved);
+            FollowerLog.Log("FollowerLogTests::EntryReachesTheFileOnSaveAndOnTheTimer()", Severity.INFORMATION, saved);
             FollowerLog.SaveOnExit();
 
             XElement entry = Entry(saved);
-            Assert.Equal("FollowerLogTests::Job1()", (String)entry.Attribute("Location"));
+            Assert.Equal("FollowerLogTests::EntryReachesTheFileOnSaveAndOnTheTimer()", (String)entry.Attribute("Location"));
             Assert.Equal("INFORMATION", (String)entry.Attribute("Severity"));
             Assert.Equal(saved, (String)entry.Attribute("Message"));
             Assert.Equal("", (String)entry.Attribute("Source"));
             Assert.NotEmpty((String)entry.Attribute("Time"));
 
             String timed = Unique();
-            FollowerLog.Log("FollowerLogTests::Job1()", Severity.INFORMATION, timed);
+            FollowerLog.Log("FollowerLogTests::EntryReachesTheFileOnSaveAndOnTheTimer()", Severity.INFORMATION, timed);
             Thread.Sleep(2500);
             Assert.NotNull(Entry(timed));
         }
 
         [Fact]
-        public void Job2_DetailedEntryIsKeptOnlyAtDetailedLevel()
+        public void DetailedEntryIsKeptOnlyAtDetailedLevel()
         {
             String dropped = Unique();
             String kept = Unique();
             FollowerLog.LogLevel = Level.NORMAL;
-            FollowerLog.Log("FollowerLogTests::Job2()", Severity.DETAILED, dropped);
+            FollowerLog.Log("FollowerLogTests::DetailedEntryIsKeptOnlyAtDetailedLevel()", Severity.DETAILED, dropped);
             FollowerLog.LogLevel = Level.DETAILED;
             try
             {
-                FollowerLog.Log("FollowerLogTests::Job2()", Severity.DETAILED, kept);
+                FollowerLog.Log("FollowerLogTests::DetailedEntryIsKeptOnlyAtDetailedLevel()", Severity.DETAILED, kept);
             }
             finally
             {
@@ -90,12 +90,12 @@ namespace FollowerCore.Tests
         }
 
         [Fact]
-        public void Job3_ExceptionEntryHoldsStackTraceAndInnerExceptions()
+        public void ExceptionEntryHoldsStackTraceAndInnerExceptions()
         {
             String unique = Unique();
             Exception e = Thrown(new InvalidOperationException("outer " + unique, Thrown(new ArgumentException("inner"))));
-            FollowerLog.Log("FollowerLogTests::Job3()", Severity.INFORMATION, e);
-            FollowerLog.Log("FollowerLogTests::Job3()", Severity.INFORMATION, "context " + unique, e);
+            FollowerLog.Log("FollowerLogTests::ExceptionEntryHoldsStackTraceAndInnerExceptions()", Severity.INFORMATION, e);
+            FollowerLog.Log("FollowerLogTests::ExceptionEntryHoldsStackTraceAndInnerExceptions()", Severity.INFORMATION, "context " + unique, e);
             FollowerLog.SaveOnExit();
 
             XElement plain = Entry("outer " + unique);
@@ -112,39 +112,39 @@ namespace FollowerCore.Tests
         }
 
         [Fact]
-        public void Job4_ApplicationExitSavesTheLogAndStopsTheTimer()
+        public void ApplicationExitSavesTheLogAndStopsTheTimer()
         {
             String saved = Unique();
-            FollowerLog.Log("FollowerLogTests::Job4()", Severity.INFORMATION, saved);
+            FollowerLog.Log("FollowerLogTests::ApplicationExitSavesTheLogAndStopsTheTimer()", Severity.INFORMATION, saved);
             _host.Application.Shutdown();
             Assert.NotNull(Entry(saved));
 
             String unsaved = Unique();
-            FollowerLog.Log("FollowerLogTests::Job4()", Severity.INFORMATION, unsaved);
+            FollowerLog.Log("FollowerLogTests::ApplicationExitSavesTheLogAndStopsTheTimer()", Severity.INFORMATION, unsaved);
             Thread.Sleep(2500);
             Assert.Null(Entry(unsaved));
         }
 
         [Fact]
-        public void Job5_MissingFolderIsMadeAndTheFailureGoesToTheEventLog()
+        public void MissingFolderIsMadeAndTheFailureGoesToTheEventLog()
         {
             Directory.Delete(Path.GetDirectoryName(FollowerLog.LogFilePath), true);
             String lost = Unique();
-            FollowerLog.Log("FollowerLogTests::Job5()", Severity.INFORMATION, lost);
+            FollowerLog.Log("FollowerLogTests::MissingFolderIsMadeAndTheFailureGoesToTheEventLog()", Severity.INFORMATION, lost);
             FollowerLog.SaveOnExit();
 
             Assert.Equal(0, new FileInfo(FollowerLog.LogFilePath).Length);
             Assert.Contains(new EventLog("Flow").Entries.Cast<EventLogEntry>(), e => e.Message.Contains(lost));
 
             String next = Unique();
-            FollowerLog.Log("FollowerLogTests::Job5()", Severity.INFORMATION, next);
+            FollowerLog.Log("FollowerLogTests::MissingFolderIsMadeAndTheFailureGoesToTheEventLog()", Severity.INFORMATION, next);
             FollowerLog.SaveOnExit();
             Assert.NotNull(Entry(lost));
             Assert.NotNull(Entry(next));
         }
 
         [Fact]
-        public void Job6_IsDebugMatchesTheBuild()
+        public void IsDebugMatchesTheBuild()
         {
 #if DEBUG
             Assert.True(FollowerLog.IsDebug);

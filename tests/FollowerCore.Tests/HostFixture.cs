@@ -41,13 +41,13 @@ namespace FollowerCore.Tests
     }
 
     /// <summary>
-    /// Runs a class's tests in the order of their names
+    /// Runs the test of the application's Exit after FollowerLog's other tests
     /// </summary>
-    public class ByName : ITestCaseOrderer
+    public class ExitLast : ITestCaseOrderer
     {
         public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases) where TTestCase : ITestCase
         {
-            return testCases.OrderBy(t => t.TestMethod.Method.Name, StringComparer.Ordinal);
+            return testCases.OrderBy(t => t.TestMethod.Method.Name == nameof(FollowerLogTests.ApplicationExitSavesTheLogAndStopsTheTimer));
         }
     }
 }

@@ -10,7 +10,7 @@ using Xunit;
 namespace FollowerCore.Tests
 {
     /// <summary>
-    /// RegistryMonitor's jobs on a key of the test's own under HKEY_CURRENT_USER\Software
+    /// RegistryMonitor on a key of the test's own under HKEY_CURRENT_USER\Software
     /// </summary>
     [Collection("Host")]
     public class RegistryMonitorTests : IDisposable
