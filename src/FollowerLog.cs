@@ -851,9 +851,7 @@ namespace FollowerCore.Utilities
                     // -------------------------------------------------------------
                     //  Set up a wait for next notification on the key
 
-                    Microsoft.Win32.SafeHandles.SafeWaitHandle safeHandle = waitStuffedHandle.SafeWaitHandle;
-
-                    result = RegistryUtils.RegisterForKeyNotification(hMonitorKey,safeHandle);
+                    result = RegistryUtils.RegisterForKeyNotification(hMonitorKey, waitStuffedHandle.SafeWaitHandle);
 
                     if (result != 0)
                     {
